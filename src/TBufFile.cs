@@ -173,9 +173,9 @@ namespace Lanralin.Core.TBufProvider
                 do
                 {
                     int recStartPos = m_CurrPos * TrecReadSize;
-                    // Only an exact end match counts as end of file; a partial last record is read
-                    // and throws on the short read, resetting the file.
-                    if(recStartPos == strm.Length)
+                    // The end of file, or a last record that the feed is still writing, is waited
+                    // for; a file shorter than the position throws on the read, resetting the file.
+                    if(recStartPos <= strm.Length && strm.Length < recStartPos + TrecReadSize)
                     {
                         //we are at end of file? NOTE: tbc keeps appending so wait some time before re-checking the end-of-file
                         return m_IdleWait;

@@ -92,8 +92,14 @@ namespace Lanralin.Core.TBufProvider
         public override object GetFieldInfo(string userId, Field f)
         {
             FieldInfo fi;
+            string fieldSymbol = f.Symbol;
+            // As in GetData, a leading underscore is stripped so "_bid" and "bid" give the same field.
+            if(fieldSymbol != null && fieldSymbol.StartsWith("_"))
+            {
+                fieldSymbol = fieldSymbol.Remove(0, 1); //remove "_" 
+            }
             // Keyed case-insensitively, and configured symbols are lowered when loaded.
-            if (m_Manager.TBufFields.TryGetValue(f.Symbol, out fi))
+            if (m_Manager.TBufFields.TryGetValue(fieldSymbol, out fi))
             {
                 return fi;
             }

@@ -128,6 +128,17 @@ public class ProviderTests : IDisposable
         Assert.Equal(1.0, WaitFor("1001", "last", 1.0));
         Append("a", "1002 LAST=2");
         Assert.Equal(2.0, WaitFor("1002", "last", 2.0));
+
+        // A record that the feed has only half written is waited for, not read.
+        Append("c", "1001 LAST=1");
+        Append("c", "1002 LAST=2");
+        Append("c", "1004 LAST=3");
+        byte[] record = File.ReadAllBytes(BufPath("c")).Skip(2 * 126).ToArray();
+        File.AppendAllBytes(BufPath("a"), record.Take(60).ToArray());
+        Thread.Sleep(300);
+        Assert.Equal(1.0, Get("1001", "last"));
+        File.AppendAllBytes(BufPath("a"), record.Skip(60).ToArray());
+        Assert.Equal(3.0, WaitFor("1004", "last", 3.0));
     }
 
     [Fact]
