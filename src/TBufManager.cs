@@ -309,7 +309,7 @@ namespace Lanralin.Core.TBufProvider
             }
             m_TbufList.Clear();
 
-            XmlNodeList bnList = be.SelectNodes("Buf") as XmlNodeList;
+            XmlNodeList bnList = be.SelectNodes("Buf");
             foreach (var bn in bnList)
             {
                 XmlElement el = bn as XmlElement;
@@ -435,7 +435,7 @@ namespace Lanralin.Core.TBufProvider
                 double.TryParse(m, out multiplier);
             }
 
-            FieldInfo fieldInfo = new FieldInfo(s, (string)null, caption, (string)null, (string)null, t, formatter);
+            FieldInfo fieldInfo = new FieldInfo(s, null, caption, null, null, t, formatter);
             fieldInfo.Source = source;
             fieldInfo.InternalId = internalSymbol;
             fieldInfo.IsInternal = (fcat == FieldCategory.Internal);
