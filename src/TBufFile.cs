@@ -82,23 +82,19 @@ namespace Lanralin.Core.TBufProvider
                 {
                     // Stored values are raw Int32 words; the cast throws if v is not a boxed int,
                     // which lands in the catch and returns v as is.
-                    double d = BrUtil.svtod((int)v);
-                    return d;
+                    return BrUtil.svtod((int)v);
                 }
                 if (type == typeof(int))
                 {
-                    int i = BrUtil.svtoi((int)v);
-                    return i;
+                    return BrUtil.svtoi((int)v);
                 }
                 if (type == typeof(DateTime))
                 {
-                    DateTime dt = CSLConvertTime.ToDateTime((int)v);
-                    return dt;
+                    return CSLConvertTime.ToDateTime((int)v);
                 }
                 if (type == typeof(string))
                 {
-                    string s = v.ToString();
-                    return s;
+                    return v.ToString();
                 }
             }
             catch(Exception ex)
