@@ -410,11 +410,11 @@ namespace Lanralin.Core.TBufProvider
             string rtl = el.GetAttribute("RTL");
             // Right-to-left is set only when RTL is absent and the type is string or DateTime; a
             // given RTL attribute always leaves it false.
-            bool bRTL = (t != typeof(string) && t != typeof(DateTime));
+            bool bLTR = (t != typeof(string) && t != typeof(DateTime));
             bool RTL = false;
             if (string.IsNullOrEmpty(rtl))
             {
-                RTL = !bRTL;
+                RTL = !bLTR;
             }
 
             string salign = el.GetAttribute("Align");
